@@ -386,6 +386,7 @@ public partial class RecorderWindow : Window
         "F5" => 0x74, "F6" => 0x75, "F7" => 0x76, "F8" => 0x77,
         "F9" => 0x78, "F10" => 0x79, "F11" => 0x7A, "F12" => 0x7B,
         "ESCAPE" => 0x1B, "PAUSE" => 0x13,
+        var hex when hex.StartsWith("0X") && int.TryParse(hex[2..], System.Globalization.NumberStyles.HexNumber, null, out int vk) => vk,
         _ => name.Length == 1 && char.IsLetterOrDigit(name[0]) ? (int)char.ToUpper(name[0]) : 0x78
     };
 
@@ -397,8 +398,7 @@ public partial class RecorderWindow : Window
         if (vk >= 0x30 && vk <= 0x5A) return ((char)vk).ToString();
         if (vk == 0x13) return "Pause";
         if (vk == 0x1B) return "Escape";
-        // Other keys are saved as hex such as "0x2D", which KeyNameToVk does not parse, so they
-        // revert to F9 on restart.
+        // Other keys are saved as hex such as "0x2D", which KeyNameToVk reads back as that code.
         return $"0x{vk:X2}";
     }
 }
