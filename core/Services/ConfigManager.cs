@@ -15,8 +15,9 @@ public static class ConfigManager
 
     public static string Get(string key, string defaultValue)
     {
-        if (!File.Exists(ConfigPath)) return defaultValue;
-        foreach (var line in File.ReadAllLines(ConfigPath))
+        var path = ConfigPath;
+        if (!File.Exists(path)) return defaultValue;
+        foreach (var line in File.ReadAllLines(path))
         {
             int eq = line.IndexOf('=');
             if (eq > 0 && line[..eq] == key) return line[(eq + 1)..];

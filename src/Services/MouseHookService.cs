@@ -54,7 +54,9 @@ public class MouseHookService : IDisposable
     private readonly HookProc _mouseProc;
     private readonly HookProc _keyboardProc;
     private readonly Stopwatch _clock = new();
-    private Thread? _thread;
+    /// <summary>
+    /// The hook thread's id while it runs, 0 otherwise.
+    /// </summary>
     private uint _threadId;
     private volatile bool _recording;
     private int _originX, _originY;
@@ -84,8 +86,7 @@ public class MouseHookService : IDisposable
         _recording = true;
 
         using var ready = new ManualResetEventSlim();
-        _thread = new Thread(() => HookLoop(ready)) { IsBackground = true, Name = "vEdition hooks" };
-        _thread.Start();
+        new Thread(() => HookLoop(ready)) { IsBackground = true, Name = "vEdition hooks" }.Start();
         ready.Wait();
     }
 
@@ -103,9 +104,9 @@ public class MouseHookService : IDisposable
     {
         _recording = false;
         _clock.Stop();
-        if (_thread == null) return;
+        if (_threadId == 0) return;
         PostThreadMessage(_threadId, WM_QUIT, IntPtr.Zero, IntPtr.Zero);
-        _thread = null;
+        _threadId = 0;
     }
 
     public void Dispose() => Stop();
