@@ -360,9 +360,9 @@ public partial class RecorderWindow : Window
         // Keys such as F10 or Alt combinations come in as Key.System, with the real key in
         // SystemKey.
         if (vk == 0) vk = KeyInterop.VirtualKeyFromKey(e.SystemKey);
-        // 0x10, 0x11 and 0x12 are Shift, Ctrl and Alt; those and unmapped keys keep the previous
-        // hotkey.
-        if (vk != 0 && vk != 0x10 && vk != 0x11 && vk != 0x12) // skip modifiers
+        // 0x10, 0x11 and 0x12 are Shift, Ctrl and Alt, and 0xA0–0xA5 their left and right keys;
+        // those and unmapped keys keep the previous hotkey.
+        if (vk != 0 && vk != 0x10 && vk != 0x11 && vk != 0x12 && (vk < 0xA0 || vk > 0xA5)) // skip modifiers
         {
             _stopHotkeyVk = vk;
             _stopHotkeyLabel = VkToKeyName(vk);
