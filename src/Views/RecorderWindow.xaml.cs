@@ -20,7 +20,7 @@ public partial class RecorderWindow : Window
     private readonly ScreenCaptureService _capture = new();
     private readonly SessionWriter _sessionWriter = new();
     private readonly DispatcherTimer _timer;
-    private System.Windows.Forms.Screen? _selectedScreen;
+    private Screen? _selectedScreen;
     private Rectangle? _selectedRegion;
     private string? _selectedWindowTitle;
     private string? _sessionDir;
@@ -125,8 +125,7 @@ public partial class RecorderWindow : Window
             // startup.
             return;
         }
-        string ver = FfmpegLocator.GetVersion();
-        SimpleLogger.Info("FFmpeg found: {0}", ver);
+        SimpleLogger.Info("FFmpeg found: {0}", FfmpegLocator.GetVersion());
     }
 
     private void BtnRegion_Click(object? sender, RoutedEventArgs e)
@@ -387,7 +386,7 @@ public partial class RecorderWindow : Window
         "F9" => 0x78, "F10" => 0x79, "F11" => 0x7A, "F12" => 0x7B,
         "ESCAPE" => 0x1B, "PAUSE" => 0x13,
         var hex when hex.StartsWith("0X") && int.TryParse(hex[2..], System.Globalization.NumberStyles.HexNumber, null, out int vk) => vk,
-        _ => name.Length == 1 && char.IsLetterOrDigit(name[0]) ? (int)char.ToUpper(name[0]) : 0x78
+        _ => name.Length == 1 && char.IsLetterOrDigit(name[0]) ? char.ToUpper(name[0]) : 0x78
     };
 
     private static string VkToKeyName(int vk)
