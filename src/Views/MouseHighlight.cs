@@ -201,11 +201,10 @@ public class MouseHighlight : Window
                 dc.PushOpacity(fade);
                 dc.PushTransform(new RotateTransform(p.Angle, p.X, p.Y));
 
-                double len = sz;
                 double dlen = sz * 0.35;
 
-                dc.DrawLine(StarPen, new Point(p.X - len, p.Y), new Point(p.X + len, p.Y));
-                dc.DrawLine(StarPen, new Point(p.X, p.Y - len), new Point(p.X, p.Y + len));
+                dc.DrawLine(StarPen, new Point(p.X - sz, p.Y), new Point(p.X + sz, p.Y));
+                dc.DrawLine(StarPen, new Point(p.X, p.Y - sz), new Point(p.X, p.Y + sz));
                 dc.DrawLine(StarPen, new Point(p.X - dlen, p.Y - dlen), new Point(p.X + dlen, p.Y + dlen));
                 dc.DrawLine(StarPen, new Point(p.X + dlen, p.Y - dlen), new Point(p.X - dlen, p.Y + dlen));
                 dc.DrawEllipse(StarBrush, null, pt, 1.5 * fade, 1.5 * fade);
